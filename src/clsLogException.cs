@@ -1,0 +1,83 @@
+namespace MaskeEFTPepper
+{
+    using System;
+    using System.Diagnostics;
+    using System.IO;
+
+    internal class clsLogException
+    {
+        private bool isPsqlEx = false;
+        private string ws = "000";
+        private string message = string.Empty;
+        private string datum = string.Empty;
+
+        public clsLogException(Exception ex, string ws)
+        {
+            this.ws = ws;
+            this.isPsqlEx = false;
+            // The message is built once here, so the text log and the event log carry the same
+            // timestamp and text.
+            this.message = this.CreateLogDatum() + string.Format("Exception: {0} \n\nStack: {1}", ex.Message, ex.StackTrace + " " + ex.Source + " " + ex.TargetSite);
+            this.WriteIntoAsciiLog();
+            this.WriteIntoLog();
+        }
+
+        private string CreateLogDatum()
+        {
+            DateTime now = DateTime.Now;
+            // Two-digit year: 0x7d0 is 2000, so a year of 2024 prints as "24".
+            string str = string.Format("{0:D2}", now.Year - 0x7d0);
+            string str2 = string.Format("{0:D2}", now.Month);
+            string str3 = string.Format("{0:D2}", now.Day);
+            string str4 = string.Format("{0:D2}", now.Hour);
+            string str5 = string.Format("{0:D2}", now.Minute);
+            string str6 = string.Format("{0:D2}", now.Second);
+            string str7 = string.Format("{0:D3}", now.Millisecond);
+            // CD and KD both carry the current date; the result is also kept in datum.
+            this.datum = "CD:" + str3 + "." + str2 + "." + str + " KD:" + str3 + "." + str2 + "." + str + " " + str4 + ":" + str5 + ":" + str6 + "," + str7 + "PW:0 ";
+            return this.datum;
+        }
+
+        private void WriteIntoLog()
+        {
+            try
+            {
+                string source = "MaskeX3000.Service";
+                // Creating an event source needs administrative rights; any failure here is
+                // swallowed so logging never throws to the caller.
+                if (!EventLog.SourceExists(source))
+                {
+                    EventLog.CreateEventSource(source, "Application");
+                }
+                EventLog log = new EventLog {
+                    Source = source
+                };
+                log.WriteEntry(this.message, EventLogEntryType.Error);
+                log.Close();
+            }
+            catch
+            {
+            }
+        }
+
+        private void WriteIntoAsciiLog()
+        {
+            // Relative path, so the log lands in the process's current directory, one file per
+            // terminal number, appended.
+            using (StreamWriter writer = new StreamWriter("kalog" + this.ws + ".log", true))
+            {
+                writer.WriteLine(this.message);
+                writer.Close();
+            }
+            // A second copy goes to the server folder only when that folder exists.
+            if (Directory.Exists(@"C:\MFSERVER"))
+            {
+                using (StreamWriter writer2 = new StreamWriter(@"c:\mfserver\kalog" + this.ws + ".log", true))
+                {
+                    writer2.WriteLine(this.message);
+                    writer2.Close();
+                }
+            }
+        }
+    }
+}
