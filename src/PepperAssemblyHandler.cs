@@ -25,6 +25,34 @@ namespace MaskeEFTPepper
         }
     }
 
+    public delegate void PepperEventHandlerDelegate(PepperEventArgs e);
+
+    /// <summary>
+    /// Zustand des Treibers, wie ihn EftUtilityState liefert.
+    /// </summary>
+    public enum EftStateMachine
+    {
+        NotOK,
+        PowerUp,
+        CloseRecoveryN,
+        OpenRecoveryN,
+        Closed,
+        OpenendOK
+    }
+
+    /// <summary>
+    /// Befehle für EftUtility.
+    /// </summary>
+    public enum UtilityOpCode
+    {
+        abort,
+        commit,
+        diagnosis,
+        eject,
+        summeryReport,
+        ticketreprint
+    }
+
     /// <summary>
     /// clsPepperAssemblyHandler dient der Behandlung der Pepper-Methoden und bietet eine Schnittstelle für den Aufruf.
     /// </summary>
