@@ -510,7 +510,7 @@ namespace MaskeEFTPepper
                             if (string.IsNullOrEmpty(configbytevalue))
                                 p.setXmlAdditionalParameters("<xml><ConfigByteValue>158</ConfigByteValue></xml>");
                             else
-                                p.setXmlAdditionalParameters("<xml><ConfigByteValue>" + configbytevalue + "</ConfigByteValue></xml> <SwapTicketsFlag>true</SwapTicketsFlag>");
+                                p.setXmlAdditionalParameters("<xml><ConfigByteValue>" + configbytevalue + "</ConfigByteValue> <SwapTicketsFlag>true</SwapTicketsFlag></xml>");
                         }
 
 

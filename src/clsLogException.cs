@@ -18,7 +18,15 @@ namespace MaskeEFTPepper
             // The message is built once here, so the text log and the event log carry the same
             // timestamp and text.
             this.message = this.CreateLogDatum() + string.Format("Exception: {0} \n\nStack: {1}", ex.Message, ex.StackTrace + " " + ex.Source + " " + ex.TargetSite);
-            this.WriteIntoAsciiLog();
+            // A text log that cannot be opened (in use, not writable) is skipped, so the event
+            // log entry is still written and the logger never throws to the caller.
+            try
+            {
+                this.WriteIntoAsciiLog();
+            }
+            catch
+            {
+            }
             this.WriteIntoLog();
         }
 

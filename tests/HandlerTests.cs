@@ -58,6 +58,8 @@ public class HandlerTests : IDisposable
         Assert.Equal(10, Assert.Single(_events).ResultCode);
         Assert.True(eft.EftOpen());
         Assert.Contains("Terminaltyp: 29", Slot(1));
+        File.WriteAllText("param.ini", "[PEPPER]\nTERMINALTYP=10\nCONFIGVALUE=158\n");
+        Assert.True(eft.ConfigEftTreiber());
     }
 
     [Fact]
@@ -153,6 +155,9 @@ public class HandlerTests : IDisposable
     public void NonNumericTerminalTypeIsLogged()
     {
         clsPepperAssemblyHandler eft = Start("[PEPPER]\nTERMINALTYP=abc\n", configure: false);
+        // a log file held open elsewhere must not turn the logged failure into a crash
+        using (new FileStream("kalog001.log", FileMode.Append, FileAccess.Write, FileShare.None))
+            Assert.False(eft.ConfigEftTreiber());
         Assert.False(eft.ConfigEftTreiber());
         string log = File.ReadAllText("kalog001.log");
         Assert.Contains("Exception:", log);

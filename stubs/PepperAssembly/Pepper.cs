@@ -217,7 +217,8 @@ namespace PepperAssembly
         public void setEodPrintFile(string value) { eodPrintFile = value; }
         public void setJourPrintFile(string value) { }
         public void setIniPrintFile(string value) { }
-        public void setXmlAdditionalParameters(string value) { }
+        // The driver reads the additional parameters as one XML document; malformed XML throws.
+        public void setXmlAdditionalParameters(string value) { System.Xml.Linq.XDocument.Parse(value); }
     }
 
     public class EftOpenParam
