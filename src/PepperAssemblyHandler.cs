@@ -116,7 +116,7 @@ namespace MaskeEFTPepper
       private ushort _payTermType =38;
       private ushort _languageCode = 1;
       private string _ipAdress = string.Empty;
-      private ushort _charRegisterNbr = 1;
+      private ushort _cashRegisterNbr = 1;
       private string _receiptFormat = "24";
       private UInt16 _mbxfilesw = 0;
       private String _companyID = "pelrivex";
@@ -215,27 +215,27 @@ namespace MaskeEFTPepper
           else
             _payTermType = value;
 
-          string tmp = @"C:\mfserver\pepper";
+          string pepperPath = @"C:\mfserver\pepper";
 
           // All receipt files live under the pepper folder; the driver writes them there and
           // RenamePrintFiles moves them out.
-          _eftopenfile = tmp + @"\EFTOPEN.TXT";
-          _eftclosefile = tmp + @"\EFTCLOSE.TXT";
-          _efttrxfile = tmp + @"\EFTTRX.TXT";
-          _eftcctrxfile = tmp + @"\EFTCCTRX.TXT";
-          _eftdifffile = tmp + @"\EFTDIFF.TXT";
-          _efteodfile = tmp + @"\EFTEOD.TXT";
-          _eftjourfile = tmp + @"\EFTJOUR.TXT";
-          _eftinifile = tmp + @"\EFTINI.TXT";
+          _eftopenfile = pepperPath + @"\EFTOPEN.TXT";
+          _eftclosefile = pepperPath + @"\EFTCLOSE.TXT";
+          _efttrxfile = pepperPath + @"\EFTTRX.TXT";
+          _eftcctrxfile = pepperPath + @"\EFTCCTRX.TXT";
+          _eftdifffile = pepperPath + @"\EFTDIFF.TXT";
+          _efteodfile = pepperPath + @"\EFTEOD.TXT";
+          _eftjourfile = pepperPath + @"\EFTJOUR.TXT";
+          _eftinifile = pepperPath + @"\EFTINI.TXT";
           _shopID = "X3000";
 
           try
           {
 				// Without this folder no driver instance is obtained, _pepper stays null and every
 				// later call returns false.
-				if (System.IO.Directory.Exists(tmp))
+				if (System.IO.Directory.Exists(pepperPath))
                 {
-                    CopyFiles(tmp);
+                    CopyFiles(pepperPath);
                     _pepper = PepperAssembly.Pepper.getInstance();
                 }
                 
@@ -438,7 +438,7 @@ namespace MaskeEFTPepper
 
                    // The terminal number doubles as cash register number, so ws must be numeric
                    // and fit in a UInt16.
-                   _charRegisterNbr =(UInt16) (UInt16.Parse(_ws));
+                   _cashRegisterNbr =(UInt16) (UInt16.Parse(_ws));
                   _receiptFormat = "40";   //Druckbreite
                   _mbxfilesw = 0;
                   _companyID = "PELRIVEX";
@@ -457,7 +457,7 @@ namespace MaskeEFTPepper
                         p.setIPAddress(_ipAdress);
                         p.setPayTermType(_payTermType);
                         p.setLanguageCode(_languageCode);
-                        p.setCashRegisterNbr(_charRegisterNbr);
+                        p.setCashRegisterNbr(_cashRegisterNbr);
                         p.setReceiptFormat(_receiptFormat);
                         p.setMbxFileSw(_mbxfilesw);
                         p.setMbxCompanyId(_companyID);

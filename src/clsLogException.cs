@@ -34,15 +34,15 @@ namespace MaskeEFTPepper
         {
             DateTime now = DateTime.Now;
             // Two-digit year: 0x7d0 is 2000, so a year of 2024 prints as "24".
-            string str = string.Format("{0:D2}", now.Year - 0x7d0);
-            string str2 = string.Format("{0:D2}", now.Month);
-            string str3 = string.Format("{0:D2}", now.Day);
-            string str4 = string.Format("{0:D2}", now.Hour);
-            string str5 = string.Format("{0:D2}", now.Minute);
-            string str6 = string.Format("{0:D2}", now.Second);
-            string str7 = string.Format("{0:D3}", now.Millisecond);
+            string year = string.Format("{0:D2}", now.Year - 0x7d0);
+            string month = string.Format("{0:D2}", now.Month);
+            string day = string.Format("{0:D2}", now.Day);
+            string hour = string.Format("{0:D2}", now.Hour);
+            string minute = string.Format("{0:D2}", now.Minute);
+            string second = string.Format("{0:D2}", now.Second);
+            string millisecond = string.Format("{0:D3}", now.Millisecond);
             // CD and KD both carry the current date; the result is also kept in datum.
-            this.datum = "CD:" + str3 + "." + str2 + "." + str + " KD:" + str3 + "." + str2 + "." + str + " " + str4 + ":" + str5 + ":" + str6 + "," + str7 + "PW:0 ";
+            this.datum = "CD:" + day + "." + month + "." + year + " KD:" + day + "." + month + "." + year + " " + hour + ":" + minute + ":" + second + "," + millisecond + "PW:0 ";
             return this.datum;
         }
 
