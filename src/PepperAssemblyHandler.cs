@@ -268,26 +268,25 @@ namespace MaskeEFTPepper
             string pdllpath = path + @"\pepper.dll";
             string configpath = path + @"\pepper_config.xml";
             string peppertypepath = path + @"\cardtypes.pep";
-            string sourcepath = System.Environment.CurrentDirectory;
             try
             {
                 if (!System.IO.File.Exists(pdllpath))
                 {
-                    System.IO.File.Copy(@"pepper.dll", @pdllpath);
-                    System.IO.File.Copy(@"pepper_config.xml", @configpath);
-                    System.IO.File.Copy(@"cardtypes.pep", @peppertypepath);
+                    System.IO.File.Copy(@"pepper.dll", pdllpath);
+                    System.IO.File.Copy(@"pepper_config.xml", configpath);
+                    System.IO.File.Copy(@"cardtypes.pep", peppertypepath);
                 }
                 else
                 {
                     System.IO.FileInfo fileinfosource = new FileInfo(@"pepper.dll");
-                    System.IO.FileInfo fileinfotarget = new FileInfo(@pdllpath);
+                    System.IO.FileInfo fileinfotarget = new FileInfo(pdllpath);
                     // Only the DLL size is compared; when it differs, all three files are
                     // overwritten together. Copy errors are ignored.
                     if (fileinfosource.Length != fileinfotarget.Length)
                     {
-                        System.IO.File.Copy(@"pepper.dll", @pdllpath, true);
-                        System.IO.File.Copy(@"pepper_config.xml", @configpath, true);
-                        System.IO.File.Copy(@"cardtypes.pep", @peppertypepath, true);
+                        System.IO.File.Copy(@"pepper.dll", pdllpath, true);
+                        System.IO.File.Copy(@"pepper_config.xml", configpath, true);
+                        System.IO.File.Copy(@"cardtypes.pep", peppertypepath, true);
                     }
                 }
             }
@@ -438,7 +437,7 @@ namespace MaskeEFTPepper
 
                    // The terminal number doubles as cash register number, so ws must be numeric
                    // and fit in a UInt16.
-                   _cashRegisterNbr =(UInt16) (UInt16.Parse(_ws));
+                   _cashRegisterNbr = UInt16.Parse(_ws);
                   _receiptFormat = "40";   //Druckbreite
                   _mbxfilesw = 0;
                   _companyID = "PELRIVEX";
@@ -914,7 +913,7 @@ namespace MaskeEFTPepper
                         p.setCurrency(currency);
                         p.setTrackPresence(trackprecense);
                         p.setTrxRefNbrIn(refNbrIn);
-                        p.setTrxType((uint)trxtype);
+                        p.setTrxType(trxtype);
                         p.setCardInformation(cardiformation);
                        
 
@@ -1037,7 +1036,6 @@ namespace MaskeEFTPepper
                                 XmlElement root = XMLDoc.DocumentElement;
                                 foreach (XmlNode node in root)
                                 {
-                                    string s = node.InnerText;
                                     switch (node.InnerText)
                                     {
                                         case "1051":

@@ -33,8 +33,8 @@ namespace MaskeEFTPepper
         private string CreateLogDatum()
         {
             DateTime now = DateTime.Now;
-            // Two-digit year: 0x7d0 is 2000, so a year of 2024 prints as "24".
-            string year = string.Format("{0:D2}", now.Year - 0x7d0);
+            // Two-digit year: a year of 2024 prints as "24".
+            string year = string.Format("{0:D2}", now.Year - 2000);
             string month = string.Format("{0:D2}", now.Month);
             string day = string.Format("{0:D2}", now.Day);
             string hour = string.Format("{0:D2}", now.Hour);
